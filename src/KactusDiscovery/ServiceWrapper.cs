@@ -1,0 +1,29 @@
+using System;
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    /// <summary>
+    /// Creates a client channel of the contract T to the application server over a net.tcp
+    /// session without security. The channel opens on its first call.
+    /// </summary>
+    public class ServiceWrapper<T>
+    {
+        /// <summary>
+        /// The channel to the service, built by the constructor.
+        /// </summary>
+        public T Channel { get; private set; }
+
+        /// <summary>
+        /// valueA is the server's base address, such as net.tcp://localhost:8523/, and valueB the
+        /// service's name under it, such as KNmFnempWCF.
+        /// </summary>
+        public ServiceWrapper(string valueA, string valueB)
+        {
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            EndpointAddress address = new EndpointAddress(new Uri(new Uri(valueA), valueB));
+            ChannelFactory<T> factory = new ChannelFactory<T>(binding, address);
+            Channel = factory.CreateChannel();
+        }
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for Midas.IAppServer, the data-provider interface of the data-access type library's
+// interop assembly, which can't be had here. It holds only the members that KNmFnemp implements.
+namespace Midas
+{
+    /// <summary>
+    /// The data-provider calls that a COM client makes on the application server.
+    /// </summary>
+    public interface IAppServer
+    {
+        object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData);
+        object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData);
+        object AS_DataRequest(string ProviderName, object Data);
+        object AS_GetProviderNames();
+        object AS_GetParams(string ProviderName, ref object OwnerData);
+        object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData);
+        void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData);
+    }
+}
