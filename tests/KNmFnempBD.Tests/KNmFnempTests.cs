@@ -100,7 +100,7 @@ namespace KNmFnempBD.Tests
         {
             Login("clave");
             facade.ActualizarSalidas("NM001");
-            Assert.Equal(new[] { "NM001" }, server.Sessions[0].Salidas);
+            Assert.Equal(new string[] { "NM001" }, server.Sessions[0].Salidas);
         }
 
         [Fact]
