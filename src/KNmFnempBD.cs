@@ -44,7 +44,7 @@ namespace KNmFnempBD
     {
         /// <summary>
         /// This is replaced on every Set_Appserver call, including each reconnect, and the replaced
-        /// channel is not closed here.
+        /// channel is aborted.
         /// </summary>
         private IKNmFnempWCF com;
         /// <summary>
@@ -95,8 +95,13 @@ namespace KNmFnempBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Every call to this method creates a new channel.
+            // Every call to this method creates a new channel and aborts the one it replaces.
+            IKNmFnempWCF replaced = com;
             com = new ServiceWrapper<IKNmFnempWCF>(valueA, valueB).Channel;
+            if (replaced != null)
+            {
+                ((IClientChannel)replaced).Abort();
+            }
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -107,7 +112,8 @@ namespace KNmFnempBD
 
         /// <summary>
         /// The remote result is returned, with null changed to DBNull.Value. Communication errors
-        /// and timeouts trigger one reconnect and one retry.
+        /// and timeouts are raised without a retry, as the server may already have applied the
+        /// updates.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -135,34 +141,11 @@ namespace KNmFnempBD
 
             catch (CommunicationException loExccepcion)
             {
-                // An exception thrown inside a catch block is not handled by the catches that
-                // follow it. If the reconnect or the retry fails, the exception leaves this method
-                // unconverted.
-                InicializaServer();
-                loObjeto = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (loObjeto == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return loObjeto;
-                }
+                throw new COMException(loExccepcion.GetType().FullName + Message);
             }
             catch (TimeoutException loExccepcion)
             {
-                InicializaServer();
-                loObjeto = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (loObjeto == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return loObjeto;
-                }
+                throw new COMException(loExccepcion.GetType().FullName + Message);
             }
             catch (Exception loExccepcion)
             {
@@ -599,8 +582,8 @@ namespace KNmFnempBD
         }
 
         /// <summary>
-        /// The input must be an object array. Communication errors and timeouts trigger one
-        /// reconnect and one retry. A failure during the retry leaves this method unconverted.
+        /// The input must be an object array. Communication errors and timeouts are raised without
+        /// a retry, as the server may already have run the statement.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -619,21 +602,13 @@ namespace KNmFnempBD
                 throw new COMException(loExccepcion.Message);
             }
 
-            catch (CommunicationException)
+            catch (CommunicationException loExccepcion)
             {
-                InicializaServer();
-                objParamenters = (Object[])pDataIN;
-                int tvResp = com.EjecutarSQL(objParamenters, out Salida, out pStError);
-                pDataOUT = Salida;
-                return tvResp;
+                throw new COMException(loExccepcion.GetType().FullName + "  " + Message);
             }
-            catch (TimeoutException)
+            catch (TimeoutException loExccepcion)
             {
-                InicializaServer();
-                objParamenters = (Object[])pDataIN;
-                int tvResp = com.EjecutarSQL(objParamenters, out Salida, out pStError);
-                pDataOUT = Salida;
-                return tvResp;
+                throw new COMException(loExccepcion.GetType().FullName + "  " + Message);
             }
             catch (Exception loExccepcion)
             {

@@ -39,6 +39,11 @@ namespace AppServer
         /// The service of every session opened so far.
         /// </summary>
         public readonly List<StandInService> Sessions = new List<StandInService>();
+        /// <summary>
+        /// When set, the next call runs, then its connection is closed before the reply is sent, as
+        /// when the connection is lost after the server did the work.
+        /// </summary>
+        public volatile bool LoseNextReply;
 
         /// <summary>
         /// Port 0 takes a free port, which Port tells once the server has started.
@@ -141,6 +146,11 @@ namespace AppServer
                 {
                     byte[] data = ReadBytes(stream, ReadLength(stream));
                     Message reply = Dispatch(service, encoder.ReadMessage(new ArraySegment<byte>(data), Buffers), encoder.MessageVersion);
+                    if (LoseNextReply)
+                    {
+                        LoseNextReply = false;
+                        break;
+                    }
                     ArraySegment<byte> bytes = encoder.WriteMessage(reply, int.MaxValue, Buffers);
                     stream.WriteByte(0x06);
                     WriteLength(stream, bytes.Count);

@@ -190,17 +190,11 @@ namespace KNmFnempBD.Tests
             Login("clave");
             ApplyTwoRows();
             server.EndSessions();
-            object dataOut;
-            string error;
-            Assert.Equal(0, facade.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
-            Assert.Equal(new object[] { "SELECT 1", null }, dataOut);
-
-            server.EndSessions();
             object parameters = "";
             int recsOut;
             facade.AS_GetRecords("Empleados", 1, out recsOut, 0, "", ref parameters, ref ownerData);
             Assert.Equal(1, recsOut);
-            Assert.Equal(3, server.Sessions.Count);
+            Assert.Equal(2, server.Sessions.Count);
         }
 
         [Fact]
@@ -218,6 +212,21 @@ namespace KNmFnempBD.Tests
             COMException execute = Assert.Throws<COMException>(() => facade.AS_Execute("Empleados", "UPDATE", ref parameters, ref ownerData));
             Assert.DoesNotContain(Inactividad, execute.Message);
             Assert.DoesNotMatch(@"^System\.\S*Exception", execute.Message);
+
+            string error;
+            COMException sql = Assert.Throws<COMException>(() => facade.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
+            Assert.EndsWith("  " + Inactividad, sql.Message);
+            Assert.Single(server.Sessions);
+        }
+
+        [Fact]
+        public void AnUpdateWhoseReplyIsLost_IsRaised_AndNotAppliedAgain()
+        {
+            Login("clave");
+            server.LoseNextReply = true;
+            COMException raised = Assert.Throws<COMException>(() => facade.AS_ApplyUpdates("Empleados", new object[] { new object[] { 1, "Ana" } }, -1, out int errorCount, ref ownerData));
+            Assert.EndsWith("Exception" + Inactividad, raised.Message);
+            Assert.Single(server.Rows["Empleados"]);
         }
 
         [Fact]
@@ -225,9 +234,7 @@ namespace KNmFnempBD.Tests
         {
             Login("");
             server.EndSessions();
-            object dataOut;
-            string error;
-            COMException raised = Assert.Throws<COMException>(() => facade.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
+            COMException raised = Assert.Throws<COMException>(() => facade.AS_GetProviderNames());
             Assert.Equal("Usuario o clave no válidos", raised.Message);
         }
     }
