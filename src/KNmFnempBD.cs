@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.ServiceModel;
 using KactusDiscovery;
 using System;
-using Object = System.Object;
 using KNmFnempBD.ServiceReference;
 
 namespace KNmFnempBD
@@ -195,14 +194,14 @@ namespace KNmFnempBD
                 throw new COMException(loExccepcion.Message);
             }
 
-            catch (CommunicationException loExccepcion)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 loObjeto = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Parametros, ref OwnerData);
                 Params = "";
                 return loObjeto;
             }
-            catch (TimeoutException loExccepcion)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 loObjeto = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref Parametros, ref OwnerData);
@@ -241,7 +240,7 @@ namespace KNmFnempBD
                 throw new COMException(loExccepcion.Message);
             }
 
-            catch (CommunicationException loExccepcion)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, Objeto);
@@ -267,7 +266,7 @@ namespace KNmFnempBD
                 throw new COMException(loExccepcion.Message);
             }
 
-            catch (CommunicationException loExccepcion)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -293,7 +292,7 @@ namespace KNmFnempBD
                 throw new COMException(loExccepcion.Message);
             }
 
-            catch (CommunicationException loExccepcion)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -319,7 +318,7 @@ namespace KNmFnempBD
                 throw new COMException(loExccepcion.Message);
             }
 
-            catch (CommunicationException loExccepcion)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
