@@ -532,8 +532,7 @@ namespace KNmFnempBD
             try
             {
                 Object[] objParamenters = (Object[])pDataIN;
-                int tv_Resp = com.GenerarRMT(objParamenters);
-                return tv_Resp;
+                return com.GenerarRMT(objParamenters);
             }
             catch (FaultException loExccepcion)
             {
