@@ -15,13 +15,13 @@ namespace KactusDiscovery
         public T Channel { get; private set; }
 
         /// <summary>
-        /// valueA is the server's base address, such as net.tcp://localhost:8523/, and valueB the
-        /// service's name under it, such as KNmFnempWCF.
+        /// baseAddress is the server's base address, such as net.tcp://localhost:8523/, and
+        /// serviceName the service's name under it, such as KNmFnempWCF.
         /// </summary>
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string baseAddress, string serviceName)
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-            EndpointAddress address = new EndpointAddress(new Uri(new Uri(valueA), valueB));
+            EndpointAddress address = new EndpointAddress(new Uri(new Uri(baseAddress), serviceName));
             ChannelFactory<T> factory = new ChannelFactory<T>(binding, address);
             Channel = factory.CreateChannel();
         }
